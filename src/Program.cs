@@ -46,6 +46,7 @@ namespace tlins
             {
                 Console.WriteLine( ExeAssemblyName2 );
                 ZalnovioTypeLibController tlController = new ZalnovioTypeLibController( ExeAssemblyName2 );
+                tlController.ClearLog = ClearLog;
                 // Each assembly gets its own controller so status messages do not carry over
                 // between files; only failures are printed.
                 if ( !tlController.InstalService() )

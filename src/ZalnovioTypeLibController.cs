@@ -32,6 +32,7 @@ namespace tlins
             StatusMessage = String.Format( "Version\t{0}\n",VersionInfo.FileVersion );
         }
         public string FileToInstall { get; set; }
+        public bool ClearLog { get; set; }
         public string StatusMessage
         {
             get { return m_StatusMessage; }
@@ -119,11 +120,11 @@ namespace tlins
         public void LogToFile()
         {
             DateTime time = DateTime.Now;
-            // The path is upper-cased before the replace, so "a.dll" gives "A_Install.log"; a name
-            // without ".DLL" is left unchanged and the log is appended to that same file.
-            string logFile = FullPathToFileToInstall.ToUpper().Replace( ".DLL", "_Install.log" );
+            // The log stands beside the assembly, named from its upper-cased file name without the
+            // extension, so "a.dll" gives "A_Install.log".
+            string logFile = Path.Combine( PathToAssembly, Path.GetFileNameWithoutExtension( FileToInstall ).ToUpper() + "_Install.log" );
             string StatusLine = new String( '-', 20 );
-            using ( StreamWriter w = new StreamWriter( logFile, true ) )
+            using ( StreamWriter w = new StreamWriter( logFile, !ClearLog ) )
             {
                 w.WriteLine( "\n{0}\n--- Install Type Lib \t{1}\n{2}", StatusLine, time.ToString( "yyMMdd HHmm" ), StatusLine );
                 w.WriteLine( StatusMessage );
