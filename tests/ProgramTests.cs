@@ -127,13 +127,13 @@ namespace tlins.Tests
         public void SlashAStartsTheLogAnewAndOtherwiseItIsAppended( )
         {
             string work = NewFolder( );
-            string log = Path.Combine( work, "GOOD_Install.log" );
+            Func<int> entries = ( ) => File.ReadAllText( Path.Combine( work, "GOOD_Install.log" ) ).Split( "Install Type Lib" ).Length - 1;
             NewAssembly( work, "Good.dll" );
             Run( work, SystemRoot, false, "/A", "Good.dll" );
             Run( work, SystemRoot, false, "/A", "Good.dll" );
-            Assert.Single( File.ReadAllText( log ).Split( "Install Type Lib" ).Skip( 1 ) );
+            Assert.Equal( 1, entries( ) );
             Run( work, SystemRoot, false, "Good.dll" );
-            Assert.Equal( 2, File.ReadAllText( log ).Split( "Install Type Lib" ).Length - 1 );
+            Assert.Equal( 2, entries( ) );
         }
     }
 }
