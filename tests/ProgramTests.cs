@@ -30,19 +30,10 @@ namespace tlins.Tests
         // without one, a Console.ReadKey fails the run.
         static (int, string) Run( string dir, string systemroot, bool terminal, params string[] args )
         {
-            ProcessStartInfo start = new ProcessStartInfo( terminal ? "script" : "dotnet" );
-            if ( terminal )
-            {
-                string command = "dotnet " + String.Join( " ", new[] { Tlins }.Concat( args ).Select( a => "'" + a + "'" ) );
-                foreach ( string a in new[] { "-qec", command, "/dev/null" } )
-                    start.ArgumentList.Add( a );
-            }
-            else
-            {
-                start.ArgumentList.Add( Tlins );
-                foreach ( string a in args )
-                    start.ArgumentList.Add( a );
-            }
+            string[] command = new[] { Tlins }.Concat( args ).ToArray( );
+            ProcessStartInfo start = terminal
+                ? new ProcessStartInfo( "script", new[] { "-qec", "dotnet " + String.Join( " ", command.Select( a => "'" + a + "'" ) ), "/dev/null" } )
+                : new ProcessStartInfo( "dotnet", command );
             start.WorkingDirectory = dir;
             start.Environment["systemroot"] = systemroot;
             start.Environment["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable( "PATH" );
