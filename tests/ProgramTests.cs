@@ -62,9 +62,9 @@ namespace tlins.Tests
         public void RegistersEachAssemblyAndLogsBesideIt( )
         {
             string work = NewFolder( ), other = NewFolder( );
-            NewAssembly( work, "Alpha.dll" );
+            NewAssembly( work, "Alpha.exe" );
             string beta = NewAssembly( other, "Beta.dll" );
-            (int code, string output) = Run( work, SystemRoot, false, "Alpha.dll", beta );
+            (int code, string output) = Run( work, SystemRoot, false, "Alpha.exe", beta );
             Assert.True( code == 0, output );
             string version = FileVersionInfo.GetVersionInfo( Tlins ).FileVersion;
             foreach ( string log in new[] { Path.Combine( work, "ALPHA_Install.log" ), Path.Combine( other, "BETA_Install.log" ) } )
