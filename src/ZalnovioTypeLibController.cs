@@ -71,11 +71,11 @@ namespace tlins
 
         private bool LocateFramework( ref string frameworkpath ) 
         {
-            string lname4 = "\\Microsoft.NET\\Framework\\v4.0.30319\\RegAsm.exe";
+            string regasmpath = "\\Microsoft.NET\\Framework\\v4.0.30319\\RegAsm.exe";
             // Only the 32-bit v4.0.30319 RegAsm is looked up, e.g. C:\Windows + the suffix gives
             // C:\Windows\Microsoft.NET\Framework\v4.0.30319\RegAsm.exe.
             frameworkpath = System.Environment.ExpandEnvironmentVariables("%systemroot%");
-            frameworkpath = frameworkpath + lname4;
+            frameworkpath = frameworkpath + regasmpath;
 
             if ( !File.Exists( frameworkpath ) )
             {
