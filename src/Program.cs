@@ -42,10 +42,10 @@ namespace tlins
             Console.WriteLine( "**** Assembly Registration ****" );
             Console.WriteLine( "*******************************" );
             int iFailures = 0;
-            foreach ( string ExeAssemblyName2 in ListWithAssemblyNames )
+            foreach ( string AssemblyFile in ListWithAssemblyNames )
             {
-                Console.WriteLine( ExeAssemblyName2 );
-                ZalnovioTypeLibController tlController = new ZalnovioTypeLibController( ExeAssemblyName2 );
+                Console.WriteLine( AssemblyFile );
+                ZalnovioTypeLibController tlController = new ZalnovioTypeLibController( AssemblyFile );
                 tlController.ClearLog = ClearLog;
                 // Each assembly gets its own controller so status messages do not carry over
                 // between files; only failures are printed.
